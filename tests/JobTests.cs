@@ -3,7 +3,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
-using X360_Controller;
 using Xunit;
 
 namespace X360_Controller.Tests

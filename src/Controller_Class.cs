@@ -6,7 +6,8 @@ namespace X360_Controller
 {
     /// <summary>
     /// Builds fixed-layout command packets for the controller and sends them over the USB handles;
-    /// every command reuses one shared 65-byte output buffer, so calls must not overlap.
+    /// every command but the two queries reuses one shared 65-byte output buffer, so calls must not
+    /// overlap.
     /// </summary>
     class Controller_Class
     {
@@ -162,6 +163,9 @@ namespace X360_Controller
             {
                 byte[] receiveBuffer = new byte[reportSize];
                 UInt32 BytesRead = 0;
+                // The worker may outlive the 50 ms wait, so it keeps its own request and log.
+                byte[] OUTBuffer = new byte[reportSize];
+                string TempLog;
 
                 for (UInt32 i = 1; i < reportSize; i++)
                     OUTBuffer[i] = 0xFF;
@@ -203,6 +207,7 @@ namespace X360_Controller
                     TempLog += "Get FW Verson receiveBuffer[12]  : " + receiveBuffer[12] + "\r\n";
 
                     System.Console.WriteLine(TempLog);
+                    this.TempLog = TempLog;
 
                     // A reply counts as valid only if it echoes the header and command code and
                     // has the trailer at the offset its own length byte gives.
@@ -237,9 +242,10 @@ namespace X360_Controller
             IAsyncResult handle = action.BeginInvoke(null, null);
 
             // After 50 ms the method returns whatever the result holds at that moment. The worker
-            // may still be running and writing the shared buffer and the result.
+            // may still be running, with a buffer and log of its own.
             if (handle.AsyncWaitHandle.WaitOne(50))
             {
+                handle.AsyncWaitHandle.Close();
                 Console.WriteLine("Method successful.");
             }
             else
@@ -257,12 +263,14 @@ namespace X360_Controller
         {
             string Retrun_Version = "";
 
-            TempLog = "Start Model Type.\r\n";
+            string TempLog = "Start Model Type.\r\n";
 
             Action action = () =>
             {
                 byte[] receiveBuffer = new byte[reportSize];
                 UInt32 BytesRead = 0;
+                // The worker may outlive the 50 ms wait, so it keeps its own request and log.
+                byte[] OUTBuffer = new byte[reportSize];
 
                 for (UInt32 i = 1; i < reportSize; i++)
                     OUTBuffer[i] = 0xFF;
@@ -304,6 +312,7 @@ namespace X360_Controller
                     TempLog += "Get Model Type receiveBuffer[12]  : " + receiveBuffer[12] + "\r\n";
 
                     System.Console.WriteLine(TempLog);
+                    this.TempLog = TempLog;
 
                     if (receiveBuffer[1] == 0xA9 && receiveBuffer[5] == OUTBuffer[5] && receiveBuffer[receiveBuffer[2] + 3] == 0x5C)
                     {
@@ -316,6 +325,7 @@ namespace X360_Controller
 
             if (handle.AsyncWaitHandle.WaitOne(50))
             {
+                handle.AsyncWaitHandle.Close();
                 Console.WriteLine("Method successful.");
             }
             else

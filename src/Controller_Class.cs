@@ -145,8 +145,7 @@ namespace X360_Controller
                 Check_Sum = Check_Sum + OutputBuffer[i];
             }
             
-            int magic = (0x100 - Check_Sum % 0x100) % 0x100;
-            return magic;
+            return (0x100 - Check_Sum % 0x100) % 0x100;
         }
 
         /// <summary>

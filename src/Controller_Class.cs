@@ -101,7 +101,6 @@ namespace X360_Controller
         /// </summary>
         public string SetUpdateFirmwareImageData(Byte[] Byte_Img_array)
         {
-            string Retrun_Version = "";
             for (UInt32 i = 1; i < reportSize; i++)
                 OUTBuffer[i] = 0xFF;
 
@@ -127,7 +126,7 @@ namespace X360_Controller
             OUTBuffer[OUTBuffer[2] + 3] = 0x5C; // "\"
 
             BytesWritten = PROTOCOL.USB.sendPacket(WriteHandleToUSBDevice, OUTBuffer, reportSize);
-            return Retrun_Version;
+            return "";
         }
 
         /// <summary>

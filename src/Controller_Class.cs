@@ -153,7 +153,7 @@ namespace X360_Controller
         /// </summary>
         public string getFirmwareORImage_Version(byte Version_Flag)
         {
-            string Retrun_Version = "";
+            string Return_Version = "";
             
             System.Console.WriteLine("Get FW Verson [Version_Flag]  : " + Version_Flag.ToString());
             
@@ -215,19 +215,19 @@ namespace X360_Controller
                         // a third digit, giving "X.Y.Z", but a third digit of '0' is left off.
                         if (receiveBuffer[2] == 6)
                         {
-                            Retrun_Version = (Convert.ToChar(receiveBuffer[6]).ToString() +
+                            Return_Version = (Convert.ToChar(receiveBuffer[6]).ToString() +
                                 ("." + Convert.ToChar(receiveBuffer[7]).ToString()));
                         }
                         else if (receiveBuffer[2] == 7)
                         {
                             if (Convert.ToChar(receiveBuffer[8]).ToString() == "0")
                             {
-                                Retrun_Version = (Convert.ToChar(receiveBuffer[6]).ToString() +
+                                Return_Version = (Convert.ToChar(receiveBuffer[6]).ToString() +
                                     ("." + Convert.ToChar(receiveBuffer[7]).ToString()));
                             }
                             else
                             {
-                                Retrun_Version = (Convert.ToChar(receiveBuffer[6]).ToString() +
+                                Return_Version = (Convert.ToChar(receiveBuffer[6]).ToString() +
                                     ("." + Convert.ToChar(receiveBuffer[7]).ToString() +
                                      ("." + Convert.ToChar(receiveBuffer[8]).ToString())));
                             }
@@ -250,7 +250,7 @@ namespace X360_Controller
             {
                 Console.WriteLine("Method timed out.");
             }
-            return Retrun_Version;
+            return Return_Version;
         }
 
         /// <summary>
@@ -259,7 +259,7 @@ namespace X360_Controller
         /// </summary>
         public string getModelType()
         {
-            string Retrun_Version = "";
+            string Return_ModelType = "";
 
             string TempLog = "Start Model Type.\r\n";
 
@@ -314,7 +314,7 @@ namespace X360_Controller
 
                     if (receiveBuffer[1] == 0xA9 && receiveBuffer[5] == OUTBuffer[5] && receiveBuffer[receiveBuffer[2] + 3] == 0x5C)
                     {
-                        Retrun_Version = (Convert.ToChar(receiveBuffer[6]).ToString());
+                        Return_ModelType = (Convert.ToChar(receiveBuffer[6]).ToString());
                     }
                 }
             };
@@ -330,7 +330,7 @@ namespace X360_Controller
             {
                 Console.WriteLine("Method timed out.");
             }
-            return Retrun_Version;
+            return Return_ModelType;
         }
     }
 }
